@@ -1,0 +1,20 @@
+using HarmonyLib;
+using PerfectRandom.Sulfur.Core;
+using PerfectRandom.Sulfur.Core.Items;
+
+namespace Branedor.Sulfur.Rummage.Search
+{
+    /// <summary>
+    /// Filter categories; All is zero, so a default value applies no category restriction.
+    /// </summary>
+    internal enum ItemCategory
+    {
+        All = 0,
+        Oils,
+        Scrolls,
+        Weapons,
+        Attachments,
+        Consumables,
+        Other,
+    }
+}
