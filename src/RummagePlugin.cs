@@ -9,6 +9,7 @@ using Branedor.Sulfur.Rummage.Filter;
 using Branedor.Sulfur.Rummage.Game;
 using Branedor.Sulfur.Rummage.InputGuard;
 using Branedor.Sulfur.Rummage.Localization;
+using Branedor.Sulfur.Rummage.Patches;
 
 namespace Branedor.Sulfur.Rummage
 {
@@ -123,7 +124,7 @@ namespace Branedor.Sulfur.Rummage
 
             if (harmony != null)
             {
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(harmony.Id);
                 harmony = null;
             }
         }

@@ -234,7 +234,7 @@ namespace Branedor.Sulfur.Rummage.Diagnostics
                 return;
             }
 
-            if (state == UIState.Inventory && ui.IsOpened)
+            if (state == UIState.shown && ui.IsOpened)
             {
                 ServiceStation station = ui.CurrentServiceStation;
                 Info("inventory opened: station=" + (station != null ? station.GetType().Name : "<none>") +
@@ -257,7 +257,7 @@ namespace Branedor.Sulfur.Rummage.Diagnostics
                     Watch(station.Grid, stash != null ? "stash '" + stash.StashIdentifier + "'" : station.GetType().Name);
                 }
             }
-            else if (state != UIState.Inventory)
+            else if (state != UIState.shown)
             {
                 FlushWatches();
             }

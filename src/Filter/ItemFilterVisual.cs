@@ -4,8 +4,6 @@ using UnityEngine.UI;
 
 namespace Branedor.Sulfur.Rummage.Filter
 {
-    internal enum FilterMark { Neutral, Match, Dimmed }
-
     /// <summary>
     /// Reversible per-item mark attached to inventory item instances only: it dims
     /// non-matches and shows an edge frame around matches.

@@ -1,0 +1,26 @@
+// Stand-in for BepInEx's log source: each message is a "[Level: Source] message" line on the console.
+using System;
+
+namespace BepInEx.Logging
+{
+    public sealed class ManualLogSource
+    {
+        public ManualLogSource(string sourceName)
+        {
+            SourceName = sourceName;
+        }
+
+        public string SourceName { get; }
+
+        public void LogInfo(object data) => Log("Info", data);
+
+        public void LogWarning(object data) => Log("Warning", data);
+
+        public void LogError(object data) => Log("Error", data);
+
+        private void Log(string level, object data)
+        {
+            Console.WriteLine("[" + level + ": " + SourceName + "] " + data);
+        }
+    }
+}
