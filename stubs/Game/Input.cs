@@ -80,7 +80,7 @@ namespace PerfectRandom.Sulfur.Core.Input
         // Only while the inventory is open, as the game's inventory action map.
         private void Bind(Action<InputAction.CallbackContext> handler, params InputControl[] controls)
         {
-            InputAction action = new InputAction(handler.Method.Name, controls);
+            InputAction action = new InputAction(controls);
             action.performed += context =>
             {
                 if (Inventory.IsOpened)

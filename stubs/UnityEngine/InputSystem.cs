@@ -17,15 +17,12 @@ namespace UnityEngine.InputSystem
         private static readonly List<ButtonControl> Pressed = new List<ButtonControl>();
         private protected static int presses;
 
-        internal InputControl(InputDevice device, string name)
+        internal InputControl(InputDevice device)
         {
             this.device = device;
-            this.name = name;
         }
 
-        public string name { get; }
-
-        public InputDevice device { get; }
+        internal InputDevice device { get; }
 
         internal static void Track(ButtonControl control) => Pressed.Add(control);
 
@@ -51,7 +48,7 @@ namespace UnityEngine.InputSystem
 
     public class ButtonControl : InputControl
     {
-        internal ButtonControl(InputDevice device, string name) : base(device, name)
+        internal ButtonControl(InputDevice device) : base(device)
         {
         }
 
@@ -78,7 +75,7 @@ namespace UnityEngine.InputSystem
 
     public sealed class KeyControl : ButtonControl
     {
-        internal KeyControl(InputDevice device, string name) : base(device, name)
+        internal KeyControl(InputDevice device) : base(device)
         {
         }
     }
@@ -103,7 +100,7 @@ namespace UnityEngine.InputSystem
             {
                 if (!keys.TryGetValue(key, out KeyControl control))
                 {
-                    control = new KeyControl(this, key.ToString());
+                    control = new KeyControl(this);
                     keys[key] = control;
                 }
                 return control;
@@ -134,7 +131,7 @@ namespace UnityEngine.InputSystem
     {
         private Gamepad()
         {
-            selectButton = new ButtonControl(this, "select");
+            selectButton = new ButtonControl(this);
         }
 
         public static Gamepad current { get; } = new Gamepad();
@@ -149,13 +146,10 @@ namespace UnityEngine.InputSystem
 
         private readonly InputControl[] bindings;
 
-        public InputAction(string name, params InputControl[] bindings)
+        public InputAction(params InputControl[] bindings)
         {
-            this.name = name;
             this.bindings = bindings;
         }
-
-        public string name { get; }
 
         public event Action<CallbackContext> performed;
 

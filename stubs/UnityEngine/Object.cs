@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public enum FindObjectsInactive { Exclude, Include }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -72,11 +72,6 @@ namespace UnityEngine
         {
             return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         }
-
-        public override string ToString()
-        {
-            return name;
-        }
     }
 
     public class ScriptableObject : Object
@@ -87,10 +82,6 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> Live = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name, params Type[] components)
         {
@@ -111,8 +102,6 @@ namespace UnityEngine
         public bool activeInHierarchy => !destroyed && activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public int layer { get; set; }
-
-        public GameObject gameObject => this;
 
         public T AddComponent<T>() where T : Component
         {

@@ -5,13 +5,13 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
     public enum TextureFormat { RGBA32 }
 
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Clamp }
 
-    public enum FilterMode { Point, Bilinear }
+    public enum FilterMode { Bilinear }
 
     public sealed class Camera : Behaviour
     {
@@ -72,11 +72,6 @@ namespace UnityEngine
         {
             ints[property] = value;
         }
-
-        public int GetInt(string property)
-        {
-            return ints.TryGetValue(property, out int value) ? value : 0;
-        }
     }
 
     public sealed class Texture2D : Object
@@ -103,13 +98,9 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-
-        public Rect rect { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect };
+            return new Sprite();
         }
     }
 }

@@ -104,7 +104,7 @@ namespace TMPro
     // while the text is empty.
     public class TMP_InputField : Selectable, ICancelHandler, IDeselectHandler, IPointerClickHandler
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine }
 
         public sealed class OnChangeEvent : UnityEvent<string>
         {

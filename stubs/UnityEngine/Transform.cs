@@ -34,8 +34,6 @@ namespace UnityEngine
             set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
 
-        public int childCount => children.Count;
-
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             Vector3 world = position;
@@ -51,11 +49,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetParent(Transform newParent)
-        {
-            SetParent(newParent, true);
-        }
-
         public void SetAsLastSibling()
         {
             if (parent != null)
@@ -63,16 +56,6 @@ namespace UnityEngine
                 parent.children.Remove(this);
                 parent.children.Add(this);
             }
-        }
-
-        public int GetSiblingIndex()
-        {
-            return parent == null ? 0 : parent.children.IndexOf(this);
-        }
-
-        public Transform GetChild(int index)
-        {
-            return children[index];
         }
 
         public Vector3 TransformPoint(Vector3 point)

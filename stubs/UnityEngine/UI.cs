@@ -156,7 +156,7 @@ namespace UnityEngine.UI
 
     public struct Navigation
     {
-        public enum Mode { None, Horizontal, Vertical, Automatic, Explicit }
+        public enum Mode { None }
 
         public Mode mode;
     }
@@ -177,7 +177,7 @@ namespace UnityEngine.UI
 
     public sealed class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Clamped }
 
         public RectTransform viewport { get; set; }
         public RectTransform content { get; set; }
