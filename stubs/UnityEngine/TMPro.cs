@@ -86,8 +86,15 @@ namespace TMPro
             bool inTag = false;
             foreach (char c in value)
             {
-                inTag = c == '<' || (inTag && c != '>');
-                if (!inTag && c != '>')
+                if (c == '<')
+                {
+                    inTag = true;
+                }
+                else if (c == '>' && inTag)
+                {
+                    inTag = false;
+                }
+                else if (!inTag)
                 {
                     visible.Append(c);
                 }
