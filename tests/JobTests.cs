@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Branedor.Sulfur.Rummage.Tests
@@ -120,6 +122,11 @@ namespace Branedor.Sulfur.Rummage.Tests
             using Play play = new Play();
             Assert.Contains("World label \"Weapon rack 1 ×1\" at (-5, 2.1, 3)", play.Do("open", "key ctrl+f", "type shotgun", "close"));
             Assert.DoesNotContain("World label", play.Do("open", "click Clear"));
+            // A scene change destroys the labels while the rack, no longer counted, keeps its entry.
+            play.Do("key ctrl+f", "type bandage");
+            Object.Destroy(Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                .First(t => t.name == "Rummage_WorldMarkers").gameObject);
+            Assert.Contains("World label \"Stash ×3\" at (4, 2.1, 6)", play.Do("close"));
         }
 
         [Fact]

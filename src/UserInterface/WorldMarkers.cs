@@ -119,9 +119,14 @@ namespace Branedor.Sulfur.Rummage.UserInterface
         {
             if (root != null)
             {
-                // Destroying the shared root also destroys every marker object beneath it, which
-                // is why the dictionary is only cleared.
+                // Destroying the shared root also destroys every marker object beneath it; only
+                // their material copies are left to destroy.
                 UnityEngine.Object.Destroy(root);
+            }
+
+            foreach (Marker marker in markers.Values)
+            {
+                ReleaseMaterials(marker);
             }
 
             root = null;
@@ -160,10 +165,13 @@ namespace Branedor.Sulfur.Rummage.UserInterface
                 font = resolved;
                 fontStale = false;
                 // Existing markers take the new font too, and ApplyFont clears their cached text
-                // so they resize next placement.
+                // so they resize next placement; one destroyed with its scene takes it when rebuilt.
                 foreach (Marker marker in markers.Values)
                 {
-                    ApplyFont(marker);
+                    if (marker.Root != null)
+                    {
+                        ApplyFont(marker);
+                    }
                 }
             }
 
@@ -191,10 +199,11 @@ namespace Branedor.Sulfur.Rummage.UserInterface
             }
 
             // Markers whose identifier dropped out of the counts, or whose container was not
-            // found, are hidden but kept for reuse.
+            // found, are hidden but kept for reuse; one destroyed with its scene is left to be
+            // rebuilt.
             foreach (KeyValuePair<string, Marker> pair in markers)
             {
-                if (!shownThisFrame.Contains(pair.Key) && pair.Value.Root.activeSelf)
+                if (!shownThisFrame.Contains(pair.Key) && pair.Value.Root != null && pair.Value.Root.activeSelf)
                 {
                     pair.Value.Root.SetActive(false);
                 }
@@ -275,6 +284,11 @@ namespace Branedor.Sulfur.Rummage.UserInterface
                 return existing;
             }
 
+            if (existing != null)
+            {
+                ReleaseMaterials(existing);
+            }
+
             if (root == null)
             {
                 root = new GameObject("Rummage_WorldMarkers");
@@ -322,7 +336,8 @@ namespace Branedor.Sulfur.Rummage.UserInterface
                 Root = rootObject,
                 Rect = rect,
                 Background = backgroundRect,
-                Text = text
+                Text = text,
+                BackgroundMaterial = image.material
             };
 
             ApplyFont(created);
@@ -340,7 +355,7 @@ namespace Branedor.Sulfur.Rummage.UserInterface
             }
 
             // The text's own material instance, drawn over the world like the background.
-            OnTop(marker.Text.fontMaterial);
+            marker.TextMaterial = OnTop(marker.Text.fontMaterial);
             // Clearing the cached text forces Place to set and measure the text again in the new
             // font.
             marker.Shown = null;
@@ -357,6 +372,13 @@ namespace Branedor.Sulfur.Rummage.UserInterface
             }
 
             return material;
+        }
+
+        // The material copies outlive the marker's destroyed objects, so they are destroyed apart.
+        private static void ReleaseMaterials(Marker marker)
+        {
+            UnityEngine.Object.Destroy(marker.BackgroundMaterial);
+            UnityEngine.Object.Destroy(marker.TextMaterial);
         }
 
         private void HideAll()
@@ -389,6 +411,8 @@ namespace Branedor.Sulfur.Rummage.UserInterface
             public RectTransform Background;
             public TextMeshProUGUI Text;
             public string Shown;
+            public Material BackgroundMaterial;
+            public Material TextMaterial;
         }
     }
 }

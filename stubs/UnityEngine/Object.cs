@@ -97,9 +97,12 @@ namespace UnityEngine
 
         public Transform transform => (Transform)components[0];
 
-        public bool activeSelf { get; private set; } = true;
+        private bool isActiveSelf = true;
 
-        public bool activeInHierarchy => !destroyed && activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        // Reading a destroyed object throws, as in the engine.
+        public bool activeSelf => destroyed ? throw new InvalidOperationException("The object of type 'GameObject' has been destroyed but you are still trying to access it.") : isActiveSelf;
+
+        public bool activeInHierarchy => !destroyed && isActiveSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public int layer { get; set; }
 
@@ -149,7 +152,7 @@ namespace UnityEngine
 
         public void SetActive(bool value)
         {
-            ChangeHierarchy(() => activeSelf = value);
+            ChangeHierarchy(() => isActiveSelf = value);
         }
 
         internal IEnumerable<GameObject> Tree()
