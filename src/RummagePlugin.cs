@@ -5,7 +5,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using Branedor.Sulfur.Rummage.Config;
 using Branedor.Sulfur.Rummage.Diagnostics;
-using Branedor.Sulfur.Rummage.Filter;
 using Branedor.Sulfur.Rummage.Game;
 using Branedor.Sulfur.Rummage.InputGuard;
 using Branedor.Sulfur.Rummage.Localization;

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Text;
 using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.Items;
-using UnityEngine;
 
 namespace Branedor.Sulfur.Rummage.Diagnostics
 {

@@ -1,9 +1,3 @@
-using BepInEx.Logging;
-using HarmonyLib;
-using UnityEngine;
-using Branedor.Sulfur.Rummage.Search;
-using Branedor.Sulfur.Rummage.Stashes;
-
 namespace Branedor.Sulfur.Rummage.Filter
 {
     /// <summary>

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.Items;
 using PerfectRandom.Sulfur.Core.UI.Inventory;
 using Branedor.Sulfur.Rummage.Diagnostics;
 using Branedor.Sulfur.Rummage.Game;
-using UnityEngine;
 
 namespace Branedor.Sulfur.Rummage.Filter
 {
@@ -272,7 +270,7 @@ namespace Branedor.Sulfur.Rummage.Filter
             {
                 // Add exactly once per grid and remove only from the same instance.
                 grid.onContentsChanged =
-                    (ItemGrid.OnContentsChanged)System.Delegate.Combine(grid.onContentsChanged, onContentsChanged);
+                    (ItemGrid.OnContentsChanged)Delegate.Combine(grid.onContentsChanged, onContentsChanged);
                 watched = grid;
             }
         }
@@ -282,7 +280,7 @@ namespace Branedor.Sulfur.Rummage.Filter
             if (watched != null)
             {
                 watched.onContentsChanged =
-                    (ItemGrid.OnContentsChanged)System.Delegate.Remove(watched.onContentsChanged, onContentsChanged);
+                    (ItemGrid.OnContentsChanged)Delegate.Remove(watched.onContentsChanged, onContentsChanged);
                 watched = null;
             }
         }

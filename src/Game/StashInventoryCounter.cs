@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Branedor.Sulfur.Rummage.Filter;
-using Branedor.Sulfur.Rummage.Search;
 using Branedor.Sulfur.Rummage.Stashes;
 using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.Items;

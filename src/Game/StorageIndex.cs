@@ -1,5 +1,3 @@
-using BepInEx.Logging;
-using HarmonyLib;
 using UnityEngine;
 using System.Reflection;
 using PerfectRandom.Sulfur.Core;

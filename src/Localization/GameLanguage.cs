@@ -24,7 +24,7 @@ namespace Branedor.Sulfur.Rummage.Localization
         {
             try
             {
-                string code = I2.Loc.LocalizationManager.CurrentLanguageCode;
+                string code = LocalizationManager.CurrentLanguageCode;
                 return string.IsNullOrEmpty(code) ? null : code;
             }
             catch (Exception)

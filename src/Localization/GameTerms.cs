@@ -19,7 +19,7 @@ namespace Branedor.Sulfur.Rummage.Localization
                 string value;
                 // Any failure, including a lookup throwing, returns null, so callers need their
                 // own default text.
-                if (I2.Loc.LocalizationManager.TryGetTranslation(
+                if (LocalizationManager.TryGetTranslation(
                         term, out value, true, 0, true, false, null, null, true))
                 {
                     return string.IsNullOrWhiteSpace(value) ? null : value;

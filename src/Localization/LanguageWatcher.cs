@@ -1,5 +1,4 @@
 using System;
-using BepInEx.Logging;
 using PerfectRandom.Sulfur.Core;
 using UnityEngine;
 

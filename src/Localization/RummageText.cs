@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using BepInEx.Logging;
 
 namespace Branedor.Sulfur.Rummage.Localization
 {

@@ -1,7 +1,3 @@
-using HarmonyLib;
-using PerfectRandom.Sulfur.Core;
-using PerfectRandom.Sulfur.Core.Items;
-
 namespace Branedor.Sulfur.Rummage.Search
 {
     /// <summary>

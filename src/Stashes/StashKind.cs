@@ -1,12 +1,3 @@
-using I2.Loc;
-using UnityEngine;
-using UnityEngine.UI;
-using PerfectRandom.Sulfur.Core;
-using UnityEngine.EventSystems;
-using PerfectRandom.Sulfur.Core.Items;
-using System.Runtime.CompilerServices;
-using BepInEx;
-
 namespace Branedor.Sulfur.Rummage.Stashes
 {
     /// <summary>

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
-using PerfectRandom.Sulfur.Core.Items;
 using PerfectRandom.Sulfur.Core.UI.Inventory;
 using Branedor.Sulfur.Rummage.Config;
 using Branedor.Sulfur.Rummage.Diagnostics;

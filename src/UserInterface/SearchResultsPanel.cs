@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Branedor.Sulfur.Rummage.Config;
 using Branedor.Sulfur.Rummage.Game;

@@ -1,4 +1,3 @@
-using BepInEx.Logging;
 using PerfectRandom.Sulfur.Core;
 using Branedor.Sulfur.Rummage.Diagnostics;
 using Branedor.Sulfur.Rummage.Game;
