@@ -90,9 +90,9 @@ namespace Branedor.Sulfur.Rummage.Diagnostics
                 }
                 // Either index can be negative when the language is missing; Column then returns
                 // null.
-                int english = source.GetLanguageIndexFromCode("en", true, false);
-                int curr = source.GetLanguageIndexFromCode(current, true, false);
-                RummagePlugin.Log.LogInfo(Tag + "source with " + source.mTerms.Count + " terms, English column " + english + ", current column " + curr);
+                int englishColumn = source.GetLanguageIndexFromCode("en", true, false);
+                int currentColumn = source.GetLanguageIndexFromCode(current, true, false);
+                RummagePlugin.Log.LogInfo(Tag + "source with " + source.mTerms.Count + " terms, English column " + englishColumn + ", current column " + currentColumn);
 
                 foreach (TermData term in source.mTerms)
                 {
@@ -100,7 +100,7 @@ namespace Branedor.Sulfur.Rummage.Diagnostics
                     {
                         continue;
                     }
-                    string englishValue = Column(term, english);
+                    string englishValue = Column(term, englishColumn);
                     if (!IsCandidate(term.Term, englishValue))
                     {
                         continue;
@@ -110,7 +110,7 @@ namespace Branedor.Sulfur.Rummage.Diagnostics
                     {
                         listed++;
                         RummagePlugin.Log.LogInfo(Tag + "'" + term.Term + "' en='" + OneLine(englishValue) + "' "
-                            + current + "='" + OneLine(Column(term, curr)) + "'");
+                            + current + "='" + OneLine(Column(term, currentColumn)) + "'");
                     }
                 }
             }

@@ -135,19 +135,19 @@ namespace Branedor.Sulfur.Rummage.Game
                 return stash.StashIdentifier ?? string.Empty;
             }
 
-            Type station_type = station.GetType();
+            Type stationType = station.GetType();
             // Field lookups are cached per type, including a null result, so reflection and the
             // warning run once per type.
-            if (!identifierFields.TryGetValue(station_type, out FieldInfo field))
+            if (!identifierFields.TryGetValue(stationType, out FieldInfo field))
             {
-                field = station_type.GetField(FrameIdentifierField, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                field = stationType.GetField(FrameIdentifierField, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 // A field of the same name with another type is treated as absent.
                 if (field != null && field.FieldType != typeof(string))
                 {
                     field = null;
                 }
-                identifierFields[station_type] = field;
-                if (field == null && station_type.Name == "ItemFrameStation")
+                identifierFields[stationType] = field;
+                if (field == null && stationType.Name == "ItemFrameStation")
                 {
                     RummagePlugin.Log.LogWarning("ItemFrameStation.frameIdentifier was not found; item frames and wall mounts get no world marker.");
                 }

@@ -37,7 +37,7 @@ namespace Branedor.Sulfur.Rummage.Search
             }
         }
 
-        internal static int CoveredCharacters
+        internal static int ReadingCount
         {
             get
             {

@@ -360,14 +360,13 @@ namespace Branedor.Sulfur.Rummage.UserInterface
 
             gridRect.GetWorldCorners(Corners);
             // Corners from GetWorldCorners run bottom-left, top-left, top-right, bottom-right, so
-            // index 1 is the grid's top-left and index 2 its top-right. The variable named
-            // bottomLeft therefore holds the top-left point, which is why the bar sits above the
+            // index 1 is the grid's top-left and index 2 its top-right, and the bar sits above the
             // grid.
-            var bottomLeft = canvasRect.InverseTransformPoint(Corners[1]);
+            var topLeft = canvasRect.InverseTransformPoint(Corners[1]);
             var topRight = canvasRect.InverseTransformPoint(Corners[2]);
             // The bar never gets narrower than MinimumWidth. With a 300-wide grid the bar is still
             // 360 wide and runs past the grid's right edge.
-            float width = Mathf.Max(MinimumWidth, topRight.x - bottomLeft.x);
+            float width = Mathf.Max(MinimumWidth, topRight.x - topLeft.x);
             // With the current constants this is 32 + 4 + 26 = 62 units: the input row, a gap,
             // then the category row.
             float totalHeight = RowHeight + Gap + ButtonRowHeight;
@@ -375,21 +374,21 @@ namespace Branedor.Sulfur.Rummage.UserInterface
             rootRect.sizeDelta = new Vector2(width, totalHeight);
             // Positions are converted through the parent rather than taken from an assumed
             // scale. The bar's bottom edge sits a small margin above the grid's top-left corner.
-            rootRect.localPosition = new Vector3(bottomLeft.x, bottomLeft.y + MarginAboveGrid, 0f);
+            rootRect.localPosition = new Vector3(topLeft.x, topLeft.y + MarginAboveGrid, 0f);
             // Moving the bar to the last sibling makes it draw over siblings such as the grid,
             // which it could otherwise render under after the grid is reparented or rebuilt.
             rootRect.SetAsLastSibling();
 
             Layout(width);
-            float gridTop = bottomLeft.y + MarginAboveGrid;
-            // The results panel is positioned between the bar's bottom (gridTop) and its top
-            // (gridTop + totalHeight), so it can line up with the bar in either placement.
-            results.Place(bottomLeft.x, gridTop, gridTop + totalHeight, width, display.ResultsPlacement.Value);
+            float barBottom = topLeft.y + MarginAboveGrid;
+            // The results panel is positioned between the bar's bottom and its top
+            // (barBottom + totalHeight), so it can line up with the bar in either placement.
+            results.Place(topLeft.x, barBottom, barBottom + totalHeight, width, display.ResultsPlacement.Value);
 
             if (diagnostics.LogSearchFilter.Value)
             {
                 RummagePlugin.Log.LogInfo("[SearchBar] placed in '" + canvasRect.name + "' above backpack grid " + gridRect.rect.width.ToString("0") + "x" + gridRect.rect.height.ToString("0")
-                    + " at (" + bottomLeft.x.ToString("0") + ", " + bottomLeft.y.ToString("0") + "), bar width " + width.ToString("0"));
+                    + " at (" + topLeft.x.ToString("0") + ", " + topLeft.y.ToString("0") + "), bar width " + width.ToString("0"));
             }
         }
 
@@ -680,10 +679,10 @@ namespace Branedor.Sulfur.Rummage.UserInterface
         {
             // This is checked first because the feedback text can still carry the font from before
             // a language change.
-            var fromSettings = GameFonts.Current();
-            if (fromSettings != null)
+            var gameFont = GameFonts.Current();
+            if (gameFont != null)
             {
-                return fromSettings;
+                return gameFont;
             }
 
             var feedback = ui.sacrificeFeedbackText;
