@@ -665,8 +665,8 @@ namespace Branedor.Sulfur.Rummage.UserInterface
                 case ItemCategory.Weapons: return RummageText.Get("category.weapons", "Weapons");
 
                 // These prefer the game's own localised terms and fall back to this mod's text.
-                case ItemCategory.Attachments: return GameTerms.Get("ItemDescriptions/Label_Attachments") ?? RummageText.Get("category.attachments", "Attachments");
-                case ItemCategory.Consumables: return GameTerms.Get("ItemDescriptions/UseType_Consumable") ?? RummageText.Get("category.consumables", "Consumables");
+                case ItemCategory.Attachments: return GameTerms.Get(GameTerms.Attachments) ?? RummageText.Get("category.attachments", "Attachments");
+                case ItemCategory.Consumables: return GameTerms.Get(GameTerms.Consumable) ?? RummageText.Get("category.consumables", "Consumables");
                 default: return RummageText.Get("category.all", "All");
             }
         }

@@ -232,11 +232,11 @@ namespace Branedor.Sulfur.Rummage.UserInterface
             {
                 marker.Shown = shown;
                 marker.Text.text = shown;
-                // Measured on the text itself, then padded; the width padding reuses the font
-                // size, so a 100-pixel-wide text gives a 136-pixel box.
+                // Measured on the text itself, then padded on both sides, so a 100-pixel-wide
+                // text gives a 136-pixel box.
                 Vector2 preferred = marker.Text.GetPreferredValues(shown);
                 marker.Rect.sizeDelta = new Vector2(
-                    preferred.x + FontSize,
+                    preferred.x + PaddingX * 2.0f,
                     preferred.y + PaddingY * 2.0f);
             }
 
