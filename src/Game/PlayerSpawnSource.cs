@@ -56,9 +56,8 @@ namespace Branedor.Sulfur.Rummage.Game
             {
                 return;
             }
-            GameManager previous = subscribedTo;
-            previous.onPlayerSpawned = (GameManager.OnPlayerSpawned)
-                Delegate.Remove(previous.onPlayerSpawned, handler);
+            subscribedTo.onPlayerSpawned = (GameManager.OnPlayerSpawned)
+                Delegate.Remove(subscribedTo.onPlayerSpawned, handler);
             subscribedTo = null;
         }
 

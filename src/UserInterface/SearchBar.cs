@@ -288,8 +288,7 @@ namespace Branedor.Sulfur.Rummage.UserInterface
                 foreach (ItemCategory category in ItemCategories.Selectable)
                 {
                     var button = UiParts.CreateButton(rootRect, "Category_" + category, font, texts, out var label);
-                    var captured = category;
-                    button.onClick.AddListener(() => OnCategoryClicked(captured));
+                    button.onClick.AddListener(() => OnCategoryClicked(category));
 
                     categoryButtons.Add(new CategoryButton
                     {
@@ -715,11 +714,10 @@ namespace Branedor.Sulfur.Rummage.UserInterface
             // TMP_InputField keeps its own font asset and point size for the editable text.
             if (input != null)
             {
-                float fittedFontSize = FitInputFontSize(font);
                 // fontAsset and pointSize are set on the input directly as well as on its text
                 // components, so the input's own settings match.
                 input.fontAsset = font;
-                input.pointSize = fittedFontSize;
+                input.pointSize = FitInputFontSize(font);
             }
 
             results.ApplyFont(font);
